@@ -62,9 +62,9 @@ internal sealed class SessionGate(LicenseStore store, string device, string publ
     {
         lock (_sync)
         {
-            var now = Environment.TickCount64;
+            var now = System.Diagnostics.Stopwatch.GetTimestamp() / (System.Diagnostics.Stopwatch.Frequency / 1000);
             // long.MinValue forces the first read. After that the token is reread at most every
-            // 500 ms of TickCount64, so a renewed or cleared session can take up to half a second
+            // 500 ms of the monotonic clock, so a renewed or cleared session can take up to half a second
             // to be seen.
             if (_lastRead == long.MinValue || now - _lastRead >= 500)
             {

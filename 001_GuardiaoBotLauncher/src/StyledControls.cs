@@ -32,7 +32,7 @@ sealed class StyledCheckBox : CheckBox
 
         // Scales the 13-pixel box with the monitor DPI, with a floor of 12. At 96 DPI it is 13,
         // and at 144 DPI it is 19 (19.5 truncated).
-        int size = Math.Max(12, (int)(13 * DeviceDpi / 96.0f));
+        int size = Math.Max(12, (int)(13 * e.Graphics.DpiX / 96.0f));
         var box = new Rectangle(1, (Height - size) / 2, size, size);
         // The emerald fill and border appear only when the box is both checked and enabled. A
         // disabled checked box keeps the background fill and shows a muted tick.
@@ -79,7 +79,7 @@ sealed class StyledRadioButton : RadioButton
             catch { e.Graphics.Clear(BackColor); }
         }
         e.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-        int size = Math.Max(12, (int)(14 * DeviceDpi / 96.0f));
+        int size = Math.Max(12, (int)(14 * e.Graphics.DpiX / 96.0f));
         var circle = new Rectangle(1, (Height - size) / 2, size, size);
         using var back = new SolidBrush(ThemeColors.Background);
         using var pen = new Pen(Checked && Enabled ? ThemeColors.Emerald : ThemeColors.Muted);

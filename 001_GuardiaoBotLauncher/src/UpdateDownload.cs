@@ -80,7 +80,7 @@ internal sealed class UpdateDownload : IDisposable
             using (var package = await _http.GetAsync($"api/updates/packages/{manifest.Sha256}.zip", HttpCompletionOption.ResponseHeadersRead, timeout.Token))
             {
                 package.EnsureSuccessStatusCode();
-                await using var file = new FileStream(zip, FileMode.CreateNew, FileAccess.Write, FileShare.None);
+                using var file = new FileStream(zip, FileMode.CreateNew, FileAccess.Write, FileShare.None);
                 // Progress maps bytes to 0–90%, so 50 MB of a 200 MB package reports 22. Math.Max
                 // avoids dividing by a zero Size.
                 await CopyBounded(package, file, manifest.Size, timeout.Token, bytes =>
@@ -105,7 +105,7 @@ internal sealed class UpdateDownload : IDisposable
         // because the header can be missing or wrong. The chunk that crosses the limit is never
         // written.
         if (response.Content.Headers.ContentLength > limit) throw new InvalidDataException("Download excede o limite.");
-        await using var source = await response.Content.ReadAsStreamAsync(cancellation);
+        using var source = await response.Content.ReadAsStreamAsync(cancellation);
         var buffer = new byte[81920]; long count = 0; int read;
         while ((read = await source.ReadAsync(buffer, cancellation)) != 0)
         {

@@ -47,7 +47,7 @@ internal static class Theme
         if (c is GoldButton or NavButton or Bar or BrandMark or SectionHeader or GoldPanel or InfoCard or AtlasBackdrop) return;
         // Checked before the generic branches below; the checkbox takes the back color of its
         // nearest GoldPanel ancestor, or Back if it has none.
-        if (c is StyledCheckBox check) { check.BackColor = Back; for (Control? p = check.Parent; p is not null; p = p.Parent) if (p is GoldPanel gold) { check.BackColor = gold.BackColor; break; } check.ForeColor = Text; return; }
+        if (c is StyledCheckBox check) { check.BackColor = Back; for (Control? parent = check.Parent; parent is not null; parent = parent.Parent) if (parent is GoldPanel gold) { check.BackColor = gold.BackColor; break; } check.ForeColor = Text; return; }
         if (c is Button b) { b.FlatStyle = FlatStyle.Flat; b.FlatAppearance.BorderColor = Edge; b.FlatAppearance.MouseOverBackColor = ButtonHover; b.BackColor = ButtonBack; b.ForeColor = Text; return; }
         if (c is TextBox or NumericUpDown or ListBox)
         {
@@ -108,7 +108,7 @@ internal static class Theme
         e.PaintBackground(e.ClipBounds, true);
         // Scales the box with DPI and never goes below 12: 14 px at 96 DPI, and 14*144/96 = 21 px
         // at 144 DPI.
-        var size = Math.Max(12, (int)(14 * g.DeviceDpi / 96F));
+        var size = Math.Max(12, (int)(14 * e.Graphics.DpiX / 96F));
         // Centers the box, for example in a 60 px wide cell with size 14 the box starts (60-14)/2
         // = 23 px from the left edge.
         var rect = new Rectangle(e.CellBounds.X + (e.CellBounds.Width - size) / 2, e.CellBounds.Y + (e.CellBounds.Height - size) / 2, size, size);
