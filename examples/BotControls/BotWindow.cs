@@ -14,7 +14,7 @@ internal static class BotWindow
         int pid = ClientInstance.ParsePid(args);
         using var instance = new Mutex(true, ClientInstance.MutexName(pid));
         var gate = new SessionGate(new LicenseStore(License.UserDir), License.DeviceId(), License.PublicKeyPem);
-        using var form = new Form { Text = "GuardiãoBot", Icon = Brand.BotIcon, ClientSize = new Size(1100, 800), StartPosition = FormStartPosition.CenterScreen };
+        using var form = new Form { Text = "GuardiãoBot", Icon = Brand.BotIcon, BackColor = Theme.Back, ClientSize = new Size(1100, 800), StartPosition = FormStartPosition.CenterScreen };
 
         var card = Theme.Card("Licença", "key", "Estado da sessão que o bot confere a cada leitura.", out var stack);
         stack.Controls.Add(Theme.Helper(gate.IsValid() ? "Licença ativa" : "Sem licença: " + gate.Error));

@@ -189,7 +189,7 @@ internal static class Theme
         // The first two cards go to the left column and all the rest to the right.
         if (twoColumns && cards.Count >= 3)
         {
-            list.Controls.Clear();
+            foreach (var card in cards) list.Controls.Remove(card);
             var columns = new TableLayoutPanel { ColumnCount = 2, RowCount = 1, BackColor = Color.Transparent, Margin = Padding.Empty, Padding = Padding.Empty };
             columns.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50F)); columns.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50F));
             var left = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, BackColor = Color.Transparent, Margin = Padding.Empty };
