@@ -47,55 +47,93 @@ public class UpdateTests
             UpdateProtocol.CheckNoLinks(folder, Path.Combine(folder, "out", "link", "x"))).Message);
     }
 
+    private sealed class Percent : IProgress<(string Message, int Percent)>
+    {
+        public int Last;
+        public void Report((string Message, int Percent) value) => Last = value.Percent;
+    }
+
     [Fact]
     public async Task LauncherStagesOnlyANewerVerifiedReleaseAndRefusesOneThatFailedBefore()
     {
         var folder = TestKit.Folder();
         var zip = Path.Combine(folder, "p.zip");
-        var version = "1.1.0";
-        var release = TestKit.Release(zip, version, ("launcher/new.txt", "new"));
-        using var server = new TestServer(r => r.Url!.AbsolutePath == "/api/updates/latest"
-            ? (200, Encoding.UTF8.GetBytes(release.Json))
-            : r.Url.AbsolutePath == $"/api/updates/packages/{release.Sha256}.zip" ? (200, File.ReadAllBytes(zip)) : (404, new byte[0]));
+        var release = TestKit.Release(zip, "1.1.0", ("launcher/new.txt", "new"));
+        string? published = null;
+        using var server = new TestServer(r => r.Url!.AbsolutePath == "/api/updates/latest" && published is not null
+            ? (200, Encoding.UTF8.GetBytes(published))
+            : r.Url.AbsolutePath.StartsWith("/api/updates/packages/") ? (200, File.ReadAllBytes(zip)) : (404, new byte[0]));
         var root = TestKit.Folder();
+        var downloads = Path.Combine(root, ".updates", "downloads");
         using var updates = new UpdateDownload(server.Url, root, TestKit.PublicKey);
+        Assert.Null(await updates.PrepareAsync(CancellationToken.None));
 
-        var prepared = await updates.PrepareAsync(CancellationToken.None);
+        published = TestKit.SignRelease(new { Version = "1.1.0", MinimumVersion = "1.0.0", Sha256 = new string('0', 64), Size = release.Size });
+        await Assert.ThrowsAsync<InvalidDataException>(() => updates.PrepareAsync(CancellationToken.None));
+        Assert.Empty(Directory.GetDirectories(downloads));
+
+        published = release.Json;
+        var progress = new Percent();
+        var prepared = await updates.PrepareAsync(CancellationToken.None, progress);
         Assert.Equal("1.1.0", prepared!.Manifest.Version);
+        Assert.Equal(100, progress.Last);
         Assert.Equal("new", File.ReadAllText(Path.Combine(prepared.Directory, "preview", "launcher", "new.txt")));
         Assert.Equal(release.Json, File.ReadAllText(Path.Combine(prepared.Directory, "release.json")));
 
         File.WriteAllText(Path.Combine(root, ".updates", "failed-release.txt"), release.Sha256);
         await Assert.ThrowsAsync<IOException>(() => updates.PrepareAsync(CancellationToken.None));
-        Assert.Single(Directory.GetDirectories(Path.Combine(root, ".updates", "downloads")));
+        Assert.Single(Directory.GetDirectories(downloads));
 
-        release = TestKit.Release(Path.Combine(folder, "same.zip"), "1.0.0", ("x", "x"));
+        published = TestKit.Release(Path.Combine(folder, "same.zip"), "1.0.0", ("x", "x")).Json;
         Assert.Null(await updates.PrepareAsync(CancellationToken.None));
     }
 
-    /// <summary>An install root whose launcher is a script: it confirms the start or exits at once.</summary>
-    private static (string Root, string Package, string Hash) Install(bool confirms)
+    /// <summary>
+    /// An install holding the built launcher, pointed at a loopback server, with a release staged
+    /// that adds a file and replaces another (and, when it must fail, an empty launcher.json).
+    /// </summary>
+    private static (string Root, string Package, string Hash) Install(Uri server, bool confirms)
     {
         var root = TestKit.Folder();
-        var launcher = Path.Combine(root, "launcher", "GuardiaoBotLauncher.exe");
-        Directory.CreateDirectory(Path.GetDirectoryName(launcher)!);
-        File.WriteAllText(launcher, confirms ? "#!/bin/sh\n[ \"$1\" = --update-health ] && echo 1.1.0 > \"$2\"\nexit 0\n" : "#!/bin/sh\nexit 1\n");
-        Process.Start("chmod", $"+x \"{launcher}\"")!.WaitForExit();
-        File.WriteAllText(Path.Combine(root, "launcher", "app.dat"), "old");
+        var launcher = Path.Combine(root, "launcher");
+        Directory.CreateDirectory(launcher);
+        foreach (var file in Directory.GetFiles(AppContext.BaseDirectory).Where(f => f.EndsWith(".dll") || f.EndsWith(".exe") || f.EndsWith(".config")))
+            File.Copy(file, Path.Combine(launcher, Path.GetFileName(file)));
+        File.WriteAllText(Path.Combine(launcher, "launcher.json"), $"{{\"ServerUrl\":\"{server}\",\"BotPath\":\"bot.exe\"}}");
+        File.WriteAllText(Path.Combine(launcher, "app.dat"), "old");
         var package = Path.Combine(root, ".updates", "downloads", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(package);
-        var release = TestKit.Release(Path.Combine(package, "package.zip"), "1.1.0", ("launcher/app.dat", "new"), ("launcher/added.txt", "added"));
+        var files = new List<(string, string)> { ("launcher/app.dat", "new"), ("launcher/added.txt", "added") };
+        if (!confirms) files.Add(("launcher/launcher.json", "{}"));
+        var release = TestKit.Release(Path.Combine(package, "package.zip"), "1.1.0", files.ToArray());
         File.WriteAllText(Path.Combine(package, "release.json"), release.Json);
         return (root, package, release.Sha256);
     }
 
-    private static int Run(string root, string package, List<string> reports) =>
-        helper::UpdateRunner.Run(new[] { "--apply", root, int.MaxValue.ToString(), package }, TestKit.PublicKey, (_, _) => null!, reports.Add);
+    private static int Run(string root, string package, List<string> reports)
+    {
+        try { return helper::UpdateRunner.Run(new[] { "--apply", root, int.MaxValue.ToString(), package }, TestKit.PublicKey, (_, _) => null!, reports.Add); }
+        finally { Thread.Sleep(500); StopLaunchers(root); }
+    }
+
+    /// <summary>Under Mono every launcher is a mono process: it is found by the exe path on its command line.</summary>
+    private static void StopLaunchers(string root)
+    {
+        foreach (var process in Process.GetProcesses())
+            using (process)
+                try
+                {
+                    if (File.ReadAllText($"/proc/{process.Id}/cmdline").Contains(Path.Combine(root, "launcher", "GuardiaoBotLauncher.exe")))
+                        process.Kill();
+                }
+                catch (Exception) { }
+    }
 
     [Fact]
     public void HelperInstallsAReleaseThatTheNewLauncherConfirms()
     {
-        var (root, package, _) = Install(confirms: true);
+        using var server = new TestServer(403, 404);
+        var (root, package, _) = Install(server.Url, confirms: true);
         var reports = new List<string>();
         Assert.Equal(0, Run(root, package, reports));
         Assert.Empty(reports);
@@ -108,7 +146,8 @@ public class UpdateTests
     [Fact]
     public void HelperRollsBackAndRecordsTheReleaseWhenTheNewLauncherDoesNotConfirm()
     {
-        var (root, package, hash) = Install(confirms: false);
+        using var server = new TestServer(403, 404);
+        var (root, package, hash) = Install(server.Url, confirms: false);
         var reports = new List<string>();
         Assert.Equal(1, Run(root, package, reports));
         Assert.StartsWith("Atualização não concluída: A nova versão não confirmou a inicialização.", Assert.Single(reports));
@@ -127,7 +166,7 @@ public class UpdateTests
     }
 
     [Fact]
-    public void RecoverUndoesAnInterruptedInstall()
+    public void RecoverUndoesAnInstallAndCommitKeepsIt()
     {
         var root = TestKit.Folder();
         var staging = TestKit.Folder();
@@ -141,5 +180,12 @@ public class UpdateTests
         Assert.Equal("old", File.ReadAllText(Path.Combine(root, "kept.txt")));
         Assert.False(File.Exists(Path.Combine(root, "added.txt")));
         Assert.False(UpdateInstaller.Pending(root));
+
+        UpdateInstaller.Install(root, staging, new List<string> { "kept.txt", "added.txt" }, _ => { });
+        UpdateInstaller.Commit(root);
+        Assert.Equal("new", File.ReadAllText(Path.Combine(root, "kept.txt")));
+        Assert.True(File.Exists(Path.Combine(root, "added.txt")));
+        Assert.False(UpdateInstaller.Pending(root));
+        Assert.False(Directory.Exists(Path.Combine(root, ".updates", "backup")));
     }
 }
