@@ -31,6 +31,12 @@ public class LicenseTests
         var expired = new SessionGate(store, Device, TestKit.PublicKey);
         Assert.False(expired.IsValid());
         Assert.Equal("sessão expirada", expired.Error);
+
+        var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        using var key = TestKit.Key();
+        Assert.Null(License.Verify(License.Sign(new SessionPayload("K", Device, "Pro", now, now + 900), key), TestKit.PublicKey, Device, out var lapsed));
+        Assert.Null(License.Verify("a.b.c", TestKit.PublicKey, Device, out var dots));
+        Assert.Equal(("licença vencida", "sessão inválida"), (lapsed, dots));
     }
 
     [Fact]
@@ -55,6 +61,7 @@ public class LicenseTests
         var session = await client.RefreshAsync(" abcd-1 ", true);
         Assert.Equal("ABCD-1", session.License);
         Assert.Equal("ABCD-1", store.ReadKey(server.Url));
+        Assert.Null(store.ReadKey(new Uri("https://license-new.example/")));
         Assert.Equal(token, store.ReadSession());
 
         using var wrongKey = new LicenseClient(server.Url, store, Device, TestKit.PublicKey);
