@@ -10,6 +10,8 @@ public class LauncherTests
     {
         var config = Path.Combine(AppContext.BaseDirectory, "launcher.json");
         File.WriteAllText(config, $"{{\"ServerUrl\":\"{server}\",\"BotPath\":\"bot.exe\"}}");
+        WindowsFormsSynchronizationContext.AutoInstall = false;
+        SynchronizationContext.SetSynchronizationContext(new PumpContext());
         return new LauncherForm(new LauncherSettings(server.AbsoluteUri, "bot.exe"));
     }
 

@@ -68,8 +68,20 @@ internal static class TestKit
     public static void Pump(Func<bool> done, int seconds = 15)
     {
         var end = DateTime.UtcNow.AddSeconds(seconds);
-        while (!done() && DateTime.UtcNow < end) { Application.DoEvents(); Thread.Sleep(20); }
+        while (!done() && DateTime.UtcNow < end) { Application.DoEvents(); (SynchronizationContext.Current as PumpContext)?.Drain(); Thread.Sleep(20); }
     }
+}
+
+/// <summary>
+/// Resumes a form's awaits on the test's thread, as Application.Run does; Pump drains them. Mono's
+/// WindowsFormsSynchronizationContext posts to the thread that first used it, which may be another
+/// test's, so the form tests turn its AutoInstall off and set this one.
+/// </summary>
+internal sealed class PumpContext : SynchronizationContext
+{
+    private readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback Callback, object? State)> _posted = new();
+    public override void Post(SendOrPostCallback d, object? state) => _posted.Enqueue((d, state));
+    public void Drain() { while (_posted.TryDequeue(out var item)) item.Callback(item.State); }
 }
 
 /// <summary>A 127.0.0.1 listener on a free port; answer gives each request's status and body.</summary>
