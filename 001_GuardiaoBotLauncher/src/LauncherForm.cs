@@ -151,9 +151,9 @@ internal sealed class LauncherHero : Control
                 double distance = Math.Min(y, subjectHeight - 1 - y);
                 double opacity = distance >= fade ? 1 : distance / fade;
                 opacity = opacity * opacity * (3 - 2 * opacity);
-                // Byte 3 of each 4-byte pixel is the alpha. Only alpha is overwritten, and every
-                // pixel in a row gets the same value.
-                for (int x = 0; x < subjectWidth; x++) pixels[y * bits.Stride + x * 4 + 3] = (byte)(255 * opacity);
+                // The pixels are premultiplied, so all four bytes of each pixel are scaled by the
+                // row's opacity: colour never exceeds alpha and transparent areas stay transparent.
+                for (int x = 0; x < subjectWidth * 4; x++) pixels[y * bits.Stride + x] = (byte)(pixels[y * bits.Stride + x] * opacity);
             }
             System.Runtime.InteropServices.Marshal.Copy(pixels, 0, bits.Scan0, pixels.Length);
         }

@@ -404,13 +404,13 @@ internal static class PremiumChrome
         {
             int dark = 1;
             // ToWin32 gives the COLORREF form the colour values are passed in. As the local names
-            // show, attribute 20 gets the dark flag, 35 the caption colour and 36 the border
+            // show, attribute 20 gets the dark flag, 35 the caption colour and 34 the border
             // colour.
             int caption = ColorTranslator.ToWin32(ThemeColors.Background);
             int border = ColorTranslator.ToWin32(ThemeColors.GoldLight);
             DwmSetWindowAttribute(form.Handle, 20, ref dark, sizeof(int));
             DwmSetWindowAttribute(form.Handle, 35, ref caption, sizeof(int));
-            DwmSetWindowAttribute(form.Handle, 36, ref border, sizeof(int));
+            DwmSetWindowAttribute(form.Handle, 34, ref border, sizeof(int));
         }
         catch (DllNotFoundException)
         {

@@ -54,4 +54,25 @@ public class LauncherTests
         Assert.Equal("O Launcher está atualizado (versão 1.0.0).", text.Text);
         Assert.True(Part<GoldButton>(form, "_check").Enabled);
     }
+
+    [Fact]
+    public void HeroFadesTheFigureAndKeepsItsTransparentAreas()
+    {
+        var artwork = (Dictionary<string, Image>)typeof(Brand).GetField("Artwork", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+        Brand.Art("brand-hero");
+        var kept = artwork["brand-hero"];
+        var figure = new Bitmap(100, 100);
+        using (var g = Graphics.FromImage(figure)) g.FillRectangle(Brushes.Silver, 50, 0, 50, 100);
+        artwork["brand-hero"] = figure;
+        try
+        {
+            // 108x200: the figure is 100x131 at (4,34), its left half transparent, its top row fully faded.
+            using var hero = new LauncherHero { Size = new Size(108, 200) };
+            using var composed = (Bitmap)typeof(LauncherHero).GetMethod("Compose", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(hero, null)!;
+            Assert.Equal(composed.GetPixel(1, 100), composed.GetPixel(14, 100));
+            Assert.Equal(composed.GetPixel(1, 34), composed.GetPixel(90, 34));
+            Assert.NotEqual(composed.GetPixel(1, 100), composed.GetPixel(90, 100));
+        }
+        finally { artwork["brand-hero"] = kept; figure.Dispose(); }
+    }
 }
