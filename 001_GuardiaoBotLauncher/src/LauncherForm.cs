@@ -8,20 +8,10 @@
  * it rebuilds only when its size changes.
  */
 using System.Diagnostics;
+using System.Drawing.Drawing2D;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Text.Json;
-using DrawingDrawingBitmap2 = System.Drawing.Bitmap;
-using DrawingEdgeStyle2 = System.Windows.Forms.Border3DStyle;
-using DrawingFontStyle = System.Drawing.FontStyle;
-using DrawingGraphicsUnit = System.Drawing.GraphicsUnit;
-using DrawingImage = System.Drawing.Image;
-using DrawingImageAttributes = System.Drawing.Imaging.ImageAttributes;
-using DrawingInterpolationMode = System.Drawing.Drawing2D.InterpolationMode;
-using DrawingLockMode = System.Drawing.Imaging.ImageLockMode;
-using DrawingPixelFormat = System.Drawing.Imaging.PixelFormat;
-using DrawingSmoothingMode = System.Drawing.Drawing2D.SmoothingMode;
-using DrawingTextFormatFlags = System.Windows.Forms.TextFormatFlags;
-using DrawingTimer = System.Windows.Forms.Timer;
 
 /// <summary>
 /// Dark panel that paints a faded slice of the landscape art into its lower-right corner, then a
@@ -40,29 +30,29 @@ internal sealed class LauncherSurface : Panel
     {
         base.OnPaint(e);
         Graphics graphics = e.Graphics;
-        graphics.SmoothingMode = DrawingSmoothingMode.AntiAlias;
+        graphics.SmoothingMode = SmoothingMode.AntiAlias;
         Image detail = Brand.Art("atlas-landscape");
         // The art box takes three fifths of the width and two fifths of the height, with a floor
         // of 1 pixel. For a 500x300 panel that is a 300x120 box at (200,180).
         int w = Math.Max(1, Width * 3 / 5), h = Math.Max(1, Height * 2 / 5);
-        using (var dim = new DrawingImageAttributes())
+        using (var dim = new ImageAttributes())
         {
             // Matrix33 scales the alpha channel, so the art is drawn at 34% opacity.
-            dim.SetColorMatrix(new System.Drawing.Imaging.ColorMatrix { Matrix33 = 0.34f });
+            dim.SetColorMatrix(new ColorMatrix { Matrix33 = 0.34f });
             // The source region is the lower-right part of the image, from one third across and
             // halfway down to the far corner.
             graphics.DrawImage(detail, new Rectangle(Width - w, Height - h, w, h),
-                detail.Width / 3, detail.Height / 2, detail.Width * 2 / 3, detail.Height / 2, DrawingGraphicsUnit.Pixel, dim);
+                detail.Width / 3, detail.Height / 2, detail.Width * 2 / 3, detail.Height / 2, GraphicsUnit.Pixel, dim);
         }
         // Gradients from the solid background colour to transparent are laid over the left half
         // and the top third of the art, so its edges blend into the panel.
         var side = new Rectangle(Width - w - 1, Height - h - 1, w / 2, h + 2);
-        using (var brush = new System.Drawing.Drawing2D.LinearGradientBrush(
-            side, BackColor, Color.FromArgb(0, BackColor), System.Drawing.Drawing2D.LinearGradientMode.Horizontal))
+        using (var brush = new LinearGradientBrush(
+            side, BackColor, Color.FromArgb(0, BackColor), LinearGradientMode.Horizontal))
             graphics.FillRectangle(brush, side);
         var top = new Rectangle(Width - w - 1, Height - h - 1, w + 2, h / 3);
-        using (var brush = new System.Drawing.Drawing2D.LinearGradientBrush(
-            top, BackColor, Color.FromArgb(0, BackColor), System.Drawing.Drawing2D.LinearGradientMode.Vertical))
+        using (var brush = new LinearGradientBrush(
+            top, BackColor, Color.FromArgb(0, BackColor), LinearGradientMode.Vertical))
             graphics.FillRectangle(brush, top);
         using var orb = new Pen(Color.FromArgb(70, ThemeColors.Gold), 1f);
         // Center of the compass mark, 46 pixels in from the right edge and 44 down, made of two
@@ -106,10 +96,10 @@ internal sealed class LauncherHero : Control
     {
         // Premultiplied 32-bit format, sized at least 1x1 so a zero-sized control still yields a
         // valid bitmap.
-        var result = new Bitmap(Math.Max(1, Width), Math.Max(1, Height), DrawingPixelFormat.Format32bppPArgb);
+        var result = new Bitmap(Math.Max(1, Width), Math.Max(1, Height), PixelFormat.Format32bppPArgb);
         using var graphics = Graphics.FromImage(result);
-        graphics.SmoothingMode = DrawingSmoothingMode.AntiAlias;
-        graphics.InterpolationMode = DrawingInterpolationMode.HighQualityBicubic;
+        graphics.SmoothingMode = SmoothingMode.AntiAlias;
+        graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
         graphics.Clear(ColorTranslator.FromHtml("#040A10"));
         Image backdrop = Brand.Art("atlas-landscape");
         // Only the right half of the landscape image is used as the backdrop.
@@ -119,7 +109,7 @@ internal sealed class LauncherHero : Control
         // scale is 0.5.
         float fillScale = Math.Max((float)result.Width / right.Width, (float)result.Height / right.Height);
         int fillWidth = (int)(right.Width * fillScale), fillHeight = (int)(right.Height * fillScale);
-        graphics.DrawImage(backdrop, new Rectangle((result.Width - fillWidth) / 2, (result.Height - fillHeight) / 2, fillWidth, fillHeight), right, DrawingGraphicsUnit.Pixel);
+        graphics.DrawImage(backdrop, new Rectangle((result.Width - fillWidth) / 2, (result.Height - fillHeight) / 2, fillWidth, fillHeight), right, GraphicsUnit.Pixel);
         // A mostly opaque dark wash darkens the backdrop so the figure stands out.
         using (var wash = new SolidBrush(Color.FromArgb(150, 4, 10, 16)))
             graphics.FillRectangle(wash, 0, 0, result.Width, result.Height);
@@ -130,15 +120,15 @@ internal sealed class LauncherHero : Control
         // factor, so a tall figure can overflow vertically and be clipped when centered.
         float scale = (result.Width - 8f) / subject.Width;
         int subjectWidth = (int)(subject.Width * scale), subjectHeight = (int)(subject.Height * scale);
-        using var subjectLayer = new Bitmap(subjectWidth, subjectHeight, DrawingPixelFormat.Format32bppPArgb);
+        using var subjectLayer = new Bitmap(subjectWidth, subjectHeight, PixelFormat.Format32bppPArgb);
         using (var g = Graphics.FromImage(subjectLayer))
         {
-            g.InterpolationMode = DrawingInterpolationMode.HighQualityBicubic;
-            g.DrawImage(hero, new Rectangle(0, 0, subjectWidth, subjectHeight), subject, DrawingGraphicsUnit.Pixel);
+            g.InterpolationMode = InterpolationMode.HighQualityBicubic;
+            g.DrawImage(hero, new Rectangle(0, 0, subjectWidth, subjectHeight), subject, GraphicsUnit.Pixel);
         }
         // The pixels are edited in a byte copy and written back before UnlockBits in the finally
         // block, so the lock is released even if the edit throws.
-        var bits = subjectLayer.LockBits(new Rectangle(0, 0, subjectWidth, subjectHeight), DrawingLockMode.ReadWrite, DrawingPixelFormat.Format32bppPArgb);
+        var bits = subjectLayer.LockBits(new Rectangle(0, 0, subjectWidth, subjectHeight), ImageLockMode.ReadWrite, PixelFormat.Format32bppPArgb);
         try
         {
             byte[] pixels = new byte[Math.Abs(bits.Stride) * subjectHeight];
@@ -165,7 +155,7 @@ internal sealed class LauncherHero : Control
     protected override void OnPaint(PaintEventArgs e)
     {
         Graphics graphics = e.Graphics;
-        graphics.SmoothingMode = DrawingSmoothingMode.AntiAlias;
+        graphics.SmoothingMode = SmoothingMode.AntiAlias;
         // The cached bitmap is rebuilt only when missing or when the control's size changed. The
         // old one is disposed first so resizing does not pile up bitmaps.
         if (_cache is null || _cacheSize != Size)
@@ -216,7 +206,7 @@ internal sealed class WelcomeTitle : Control
         const string brand = "GuardiãoBot";
         const TextFormatFlags flags = TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix;
         float size = 23f;
-        Font font = new("Georgia", size, DrawingFontStyle.Bold);
+        Font font = new("Georgia", size, FontStyle.Bold);
         // Steps the size down by 0.5 from 23 while the two parts, plus a 9-pixel gap, are wider
         // than Width minus 4. It stops at 15 even if the text still does not fit.
         while (size > 15f && TextRenderer.MeasureText(e.Graphics, intro, font, Size.Empty, flags).Width + 9 + TextRenderer.MeasureText(e.Graphics, brand, font, Size.Empty, flags).Width > Width - 4)
@@ -224,7 +214,7 @@ internal sealed class WelcomeTitle : Control
             // Each oversized font is disposed before being replaced, and the last one is disposed
             // by the using block below.
             font.Dispose();
-            font = new Font("Georgia", size -= .5f, DrawingFontStyle.Bold);
+            font = new Font("Georgia", size -= .5f, FontStyle.Bold);
         }
         using (font)
         {
@@ -255,15 +245,15 @@ internal sealed class Eyebrow : Control
     protected override void OnPaint(PaintEventArgs e)
     {
         Graphics graphics = e.Graphics;
-        graphics.SmoothingMode = DrawingSmoothingMode.AntiAlias;
+        graphics.SmoothingMode = SmoothingMode.AntiAlias;
         using var gem = new SolidBrush(ThemeColors.Gold);
         void Diamond(int x, int y, int r) => graphics.FillPolygon(gem,
             new[] { new Point(x - r, y), new Point(x, y - r), new Point(x + r, y), new Point(x, y + r) });
         int middle = Height / 2;
         Diamond(6, middle, 4);
-        using var font = new Font("Georgia", 10.5f, DrawingFontStyle.Regular);
-        TextRenderer.DrawText(graphics, Text, font, new Point(18, middle - 11), ThemeColors.GoldLight, DrawingTextFormatFlags.NoPadding);
-        int textWidth = TextRenderer.MeasureText(graphics, Text, font, Size.Empty, DrawingTextFormatFlags.NoPadding).Width;
+        using var font = new Font("Georgia", 10.5f, FontStyle.Regular);
+        TextRenderer.DrawText(graphics, Text, font, new Point(18, middle - 11), ThemeColors.GoldLight, TextFormatFlags.NoPadding);
+        int textWidth = TextRenderer.MeasureText(graphics, Text, font, Size.Empty, TextFormatFlags.NoPadding).Width;
         int start = 18 + textWidth + 12;
         // The rule starts 12 pixels after the text and is capped at 190 pixels or 8 pixels short
         // of the right edge, whichever comes first.
@@ -271,7 +261,7 @@ internal sealed class Eyebrow : Control
         // The brush rectangle is kept at least 2 wide because a zero-width gradient rectangle is
         // rejected. The fill itself runs only when there is room. The closing diamond at end + 4
         // is still drawn when there is not.
-        using (var line = new System.Drawing.Drawing2D.LinearGradientBrush(new Rectangle(start, middle, Math.Max(2, end - start), 2), Color.FromArgb(40, ThemeColors.Gold), ThemeColors.Gold, System.Drawing.Drawing2D.LinearGradientMode.Horizontal))
+        using (var line = new LinearGradientBrush(new Rectangle(start, middle, Math.Max(2, end - start), 2), Color.FromArgb(40, ThemeColors.Gold), ThemeColors.Gold, LinearGradientMode.Horizontal))
             if (end > start) graphics.FillRectangle(line, start, middle, end - start, 1);
         Diamond(end + 4, middle, 4);
     }
@@ -291,9 +281,9 @@ internal sealed class ValidityCard : Panel
     protected override void OnPaint(PaintEventArgs e)
     {
         Graphics graphics = e.Graphics;
-        graphics.SmoothingMode = DrawingSmoothingMode.AntiAlias;
+        graphics.SmoothingMode = SmoothingMode.AntiAlias;
         var bounds = new Rectangle(0, 0, Math.Max(1, Width), Math.Max(1, Height));
-        using (var brush = new System.Drawing.Drawing2D.LinearGradientBrush(bounds,
+        using (var brush = new LinearGradientBrush(bounds,
             ColorTranslator.FromHtml("#0F2A33"), ColorTranslator.FromHtml("#07131B"), 90f))
             graphics.FillRectangle(brush, bounds);
         using (var pen = new Pen(Color.FromArgb(210, ThemeColors.Gold))) graphics.DrawRectangle(pen, 1, 1, Width - 3, Height - 3);
@@ -305,7 +295,7 @@ internal sealed class ValidityCard : Panel
         using (var pen = new Pen(Color.FromArgb(200, ThemeColors.Gold))) graphics.DrawRectangle(pen, iconBox);
         UiGlyph.DrawGlow(graphics, "calendar", Rectangle.Inflate(iconBox, -14, -14), ThemeColors.GoldLight);
         using var title = new Font("Georgia", 9.5f);
-        TextRenderer.DrawText(graphics, "VALIDADE DA LICENÇA", title, new Point(86, 16), ThemeColors.Gold, DrawingTextFormatFlags.NoPadding);
+        TextRenderer.DrawText(graphics, "VALIDADE DA LICENÇA", title, new Point(86, 16), ThemeColors.Gold, TextFormatFlags.NoPadding);
         using var gem = new SolidBrush(ThemeColors.GoldLight);
         int x = Width / 2, y = Height - 6;
         graphics.FillPolygon(gem, new[] { new Point(x - 5, y), new Point(x, y - 4), new Point(x + 5, y), new Point(x, y + 4) });

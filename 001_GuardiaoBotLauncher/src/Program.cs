@@ -6,11 +6,9 @@
  * hero and BrandMark. Each control keeps little state, calls Invalidate on change and redraws
  * everything in OnPaint. PremiumChrome must be applied to a form before its handle exists.
  */
-using System.Buffers;
 using System.Diagnostics.CodeAnalysis;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
-using System.IO.Compression;
 using Microsoft.Win32;
 
 /// <summary>
@@ -101,7 +99,7 @@ internal sealed class GuardianHero : Control
     protected override void OnPaint(PaintEventArgs e)
     {
         Graphics g = e.Graphics;
-        g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
+        g.InterpolationMode = InterpolationMode.HighQualityBicubic;
         g.Clear(ThemeColors.Secondary);
         Image atlas = Brand.Art("atlas-landscape");
         // Only the right half of the atlas is stretched over the whole control, then darkened by a
@@ -242,7 +240,7 @@ internal class GoldButton : Button
             // 24 and 28, capped at 255, so (100,200,240) becomes (120,224,255). On hover fill is
             // Panel, so the gradient is built from Panel rather than the override.
             Color endColor = Color.FromArgb(Math.Min(255, fill.R + 20), Math.Min(255, fill.G + 24), Math.Min(255, fill.B + 28));
-            using var gradient = new System.Drawing.Drawing2D.LinearGradientBrush(new(0, 0, Width, Math.Max(2, Height)), endColor, fill, 90F);
+            using var gradient = new LinearGradientBrush(new(0, 0, Width, Math.Max(2, Height)), endColor, fill, 90F);
             e.Graphics.FillRectangle(gradient, bounds);
         }
         else using (var brush = new SolidBrush(fill)) e.Graphics.FillRectangle(brush, bounds);
@@ -262,11 +260,11 @@ internal class GoldButton : Button
         {
             var topGlow = new Rectangle(0, 0, Width, Math.Max(2, Height));
             Color bottom = _pressed ? ThemeColors.Gold : Color.FromArgb(188, 142, 58);
-            using (var gradient = new System.Drawing.Drawing2D.LinearGradientBrush(topGlow, _hover ? Color.FromArgb(250, 228, 160) : ThemeColors.GoldLight, bottom, 90F))
+            using (var gradient = new LinearGradientBrush(topGlow, _hover ? Color.FromArgb(250, 228, 160) : ThemeColors.GoldLight, bottom, 90F))
                 e.Graphics.FillRectangle(gradient, bounds);
             using var innerBorder = new Pen(Color.FromArgb(110, 255, 244, 205));
             e.Graphics.DrawRectangle(innerBorder, 2, 2, Math.Max(1, Width - 5), Math.Max(1, Height - 5));
-            e.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+            e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
             using var ornament = new SolidBrush(Color.FromArgb(150, 96, 62, 14));
             foreach (int cx in new[] { 22, Width - 22 })
                 e.Graphics.FillPolygon(ornament, new[] { new Point(cx - 5, Height / 2), new Point(cx, Height / 2 - 5), new Point(cx + 5, Height / 2), new Point(cx, Height / 2 + 5) });
@@ -373,7 +371,7 @@ internal sealed class BrandMark : Control
         // The logo is a square of the smaller side less 12, which leaves at least 6px on each
         // side, and it is never smaller than 1px on tiny controls.
         int logoSize = Math.Max(1, Math.Min(Width - 12, Height - 12));
-        e.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+        e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
         // The name bot is drawn as the vector shield, and any other name loads that artwork
         // through Brand.Art.
         if (_name == "bot")
@@ -383,7 +381,7 @@ internal sealed class BrandMark : Control
         else
         {
             Image icon = Brand.Art(_name);
-            e.Graphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
+            e.Graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
             e.Graphics.DrawImage(icon, new Rectangle((Width - logoSize) / 2, (Height - logoSize) / 2, logoSize, logoSize));
         }
     }
