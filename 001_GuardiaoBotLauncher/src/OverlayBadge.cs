@@ -19,7 +19,7 @@ static class OverlayBadge
         g.DrawRectangle(border, r);
         if (emblem) g.DrawImage(Brand.Art("bot"), Rectangle.Inflate(r, -4, -4));
         else if (icon == "friend") UiGlyph.Draw(g, "friend", Rectangle.Inflate(r, -7, -7), on ? ThemeColors.Emerald : ThemeColors.Gold);
-        else using (var fontx = new Font("Segoe UI Symbol", 18, FontStyle.Bold)) TextRenderer.DrawText(g, icon, fontx, r, on ? ThemeColors.Emerald : ThemeColors.Gold, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+        else using (var font = new Font("Segoe UI Symbol", 18, FontStyle.Bold)) TextRenderer.DrawText(g, icon, font, r, on ? ThemeColors.Emerald : ThemeColors.Gold, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
         // Paused takes priority over on, so a feature that is on and paused shows the gold dot.
         // The 5-pixel dot sits 3 pixels in from the bottom-right corner.
         using var dot = new SolidBrush(paused ? ThemeColors.Gold : on ? ThemeColors.Emerald : ThemeColors.Muted);

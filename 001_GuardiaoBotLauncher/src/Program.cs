@@ -234,13 +234,13 @@ internal class GoldButton : Button
         Color fill = !Enabled ? ThemeColors.Secondary : Primary
             ? (_pressed ? ThemeColors.Muted : _hover ? ThemeColors.GoldLight : accent)
             : _hover ? ThemeColors.Panel : FillOverride ?? ThemeColors.Secondary;
-        if (!Primary && FillOverride is { } startColor && Enabled)
+        if (!Primary && FillOverride is not null && Enabled)
         {
             // The gradient runs from a lighter top to fill at the bottom. Each channel gains 20,
             // 24 and 28, capped at 255, so (100,200,240) becomes (120,224,255). On hover fill is
             // Panel, so the gradient is built from Panel rather than the override.
-            Color endColor = Color.FromArgb(Math.Min(255, fill.R + 20), Math.Min(255, fill.G + 24), Math.Min(255, fill.B + 28));
-            using var gradient = new LinearGradientBrush(new(0, 0, Width, Math.Max(2, Height)), endColor, fill, 90F);
+            Color topColor = Color.FromArgb(Math.Min(255, fill.R + 20), Math.Min(255, fill.G + 24), Math.Min(255, fill.B + 28));
+            using var gradient = new LinearGradientBrush(new(0, 0, Width, Math.Max(2, Height)), topColor, fill, 90F);
             e.Graphics.FillRectangle(gradient, bounds);
         }
         else using (var brush = new SolidBrush(fill)) e.Graphics.FillRectangle(brush, bounds);

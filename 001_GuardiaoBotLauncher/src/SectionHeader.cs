@@ -127,15 +127,15 @@ sealed class SectionHeader : Control
         // Taller headers get more top padding. With Height 100, the offset is 18, so the glyph
         // sits at y 22, the title box at 18 and the subtitle box at 51. Below 90, everything moves
         // up to 6.
-        int compact = Height >= 90 ? 18 : 6;
-        UiGlyph.Draw(g, Glyph, new Rectangle(17, compact + 4, 31, 31), ThemeColors.Gold);
+        int top = Height >= 90 ? 18 : 6;
+        UiGlyph.Draw(g, Glyph, new Rectangle(17, top + 4, 31, 31), ThemeColors.Gold);
         using var titleFont = new Font("Segoe UI", 16, FontStyle.Bold);
-        TextRenderer.DrawText(g, Text, titleFont, new Rectangle(59, compact, Width - 70, 32), ThemeColors.Text,
+        TextRenderer.DrawText(g, Text, titleFont, new Rectangle(59, top, Width - 70, 32), ThemeColors.Text,
             TextFormatFlags.Left | TextFormatFlags.VerticalCenter);
         if (!string.IsNullOrWhiteSpace(Subtitle))
         {
             using var f = new Font("Segoe UI", 9.5f, FontStyle.Regular);
-            TextRenderer.DrawText(g, Subtitle, f, new Rectangle(59, compact + 33, Width - 70, 24), ThemeColors.Muted, TextFormatFlags.Left | TextFormatFlags.VerticalCenter);
+            TextRenderer.DrawText(g, Subtitle, f, new Rectangle(59, top + 33, Width - 70, 24), ThemeColors.Muted, TextFormatFlags.Left | TextFormatFlags.VerticalCenter);
         }
 
         // The faint rose appears only above 480 pixels wide. Antialiasing is switched on here

@@ -31,9 +31,9 @@ internal sealed class UpdateDownload : IDisposable
 
     internal void CleanStaleStages()
     {
-        var root = Path.Combine(_root, ".updates", "downloads");
-        if (!Directory.Exists(root) || UpdateInstaller.Pending(_root)) return;
-        foreach (var path in Directory.GetDirectories(root))
+        var downloads = Path.Combine(_root, ".updates", "downloads");
+        if (!Directory.Exists(downloads) || UpdateInstaller.Pending(_root)) return;
+        foreach (var path in Directory.GetDirectories(downloads))
         {
             // Only folders named as 32-digit GUIDs (format N) and last written over an hour ago
             // are removed, so one written 30 minutes ago is kept. Errors are caught per folder, so

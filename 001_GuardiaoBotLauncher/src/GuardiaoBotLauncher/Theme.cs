@@ -32,7 +32,7 @@ internal static class Theme
     /// recreated handle is themed again; errors from the native call are swallowed. Each call adds
     /// another handler.
     /// </summary>
-    public static void DarkScroll(Control c) { void D() { try { SetWindowTheme(c.Handle, "DarkMode_Explorer", null); } catch { } } if (c.IsHandleCreated) D(); c.HandleCreated += (_, _) => D(); }
+    public static void DarkScroll(Control c) { void SetDarkTheme() { try { SetWindowTheme(c.Handle, "DarkMode_Explorer", null); } catch { } } if (c.IsHandleCreated) SetDarkTheme(); c.HandleCreated += (_, _) => SetDarkTheme(); }
     /// <summary>
     /// Styles the parent before its children, depth first; controls added later stay unstyled until
     /// Apply runs on them.
@@ -62,7 +62,7 @@ internal static class Theme
         // DrawItem handler and a combo the caller already draws keeps its own drawing. A selected
         // row fills with ButtonHover, disabled text uses Dim, and index -1 draws only the
         // background.
-        if (c is ComboBox cb) { cb.FlatStyle = FlatStyle.Flat; cb.BackColor = Field; cb.ForeColor = Text; if (cb.DrawMode == DrawMode.Normal) { cb.DrawMode = DrawMode.OwnerDrawFixed; cb.DrawItem += (_, e) => { using var g = new SolidBrush((e.State & DrawItemState.Selected) != 0 ? ButtonHover : Field); e.Graphics.FillRectangle(g, e.Bounds); if (e.Index >= 0) TextRenderer.DrawText(e.Graphics, cb.GetItemText(cb.Items[e.Index]), cb.Font, e.Bounds, cb.Enabled ? Text : Dim, TextFormatFlags.VerticalCenter); }; } return; }
+        if (c is ComboBox cb) { cb.FlatStyle = FlatStyle.Flat; cb.BackColor = Field; cb.ForeColor = Text; if (cb.DrawMode == DrawMode.Normal) { cb.DrawMode = DrawMode.OwnerDrawFixed; cb.DrawItem += (_, e) => { using var brush = new SolidBrush((e.State & DrawItemState.Selected) != 0 ? ButtonHover : Field); e.Graphics.FillRectangle(brush, e.Bounds); if (e.Index >= 0) TextRenderer.DrawText(e.Graphics, cb.GetItemText(cb.Items[e.Index]), cb.Font, e.Bounds, cb.Enabled ? Text : Dim, TextFormatFlags.VerticalCenter); }; } return; }
         if (c is DataGridView grid) { DarkScroll(grid); Grid(grid); return; }
         if (c is ContentSurface surface) { DarkScroll(surface); return; }
         if (c is SideEmblem or SideArt or DialogHeader) return;
@@ -82,29 +82,29 @@ internal static class Theme
         if (c is not Form && c.BackColor != Side) c.BackColor = Back;
         c.ForeColor = Text;
     }
-    private static void Grid(DataGridView g)
+    private static void Grid(DataGridView grid)
     {
         // Removing before adding leaves exactly one handler even when Grid runs several times on
         // the same grid.
-        g.CellPainting -= PaintCheck;
-        g.CellPainting += PaintCheck;
+        grid.CellPainting -= PaintCheck;
+        grid.CellPainting += PaintCheck;
         var panel = ColorTranslator.FromHtml("#0B1620");
         var alt = ColorTranslator.FromHtml("#0F1D29");
         var border = ColorTranslator.FromHtml("#223341");
-        g.BackgroundColor = panel; g.BorderStyle = BorderStyle.None; g.GridColor = border;
-        g.CellBorderStyle = DataGridViewCellBorderStyle.SingleHorizontal;
-        g.ColumnHeadersHeight = 34; g.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.DisableResizing;
-        g.EnableHeadersVisualStyles = false; g.ColumnHeadersBorderStyle = DataGridViewHeaderBorderStyle.None;
-        g.ColumnHeadersDefaultCellStyle.BackColor = ColorTranslator.FromHtml("#16293A"); g.ColumnHeadersDefaultCellStyle.ForeColor = ThemeColors.GoldLight; g.ColumnHeadersDefaultCellStyle.Font = new Font("Segoe UI", 9.5F, FontStyle.Bold); g.ColumnHeadersDefaultCellStyle.SelectionBackColor = ColorTranslator.FromHtml("#16293A"); g.ColumnHeadersDefaultCellStyle.Padding = new Padding(4,0,0,0);
-        g.DefaultCellStyle.BackColor = panel; g.AlternatingRowsDefaultCellStyle.BackColor = alt; g.DefaultCellStyle.ForeColor = ThemeColors.Text; g.DefaultCellStyle.Font = new Font("Segoe UI", 9.5F); g.DefaultCellStyle.SelectionBackColor = ColorTranslator.FromHtml("#14574C"); g.DefaultCellStyle.SelectionForeColor = Color.White;
+        grid.BackgroundColor = panel; grid.BorderStyle = BorderStyle.None; grid.GridColor = border;
+        grid.CellBorderStyle = DataGridViewCellBorderStyle.SingleHorizontal;
+        grid.ColumnHeadersHeight = 34; grid.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.DisableResizing;
+        grid.EnableHeadersVisualStyles = false; grid.ColumnHeadersBorderStyle = DataGridViewHeaderBorderStyle.None;
+        grid.ColumnHeadersDefaultCellStyle.BackColor = ColorTranslator.FromHtml("#16293A"); grid.ColumnHeadersDefaultCellStyle.ForeColor = ThemeColors.GoldLight; grid.ColumnHeadersDefaultCellStyle.Font = new Font("Segoe UI", 9.5F, FontStyle.Bold); grid.ColumnHeadersDefaultCellStyle.SelectionBackColor = ColorTranslator.FromHtml("#16293A"); grid.ColumnHeadersDefaultCellStyle.Padding = new Padding(4,0,0,0);
+        grid.DefaultCellStyle.BackColor = panel; grid.AlternatingRowsDefaultCellStyle.BackColor = alt; grid.DefaultCellStyle.ForeColor = ThemeColors.Text; grid.DefaultCellStyle.Font = new Font("Segoe UI", 9.5F); grid.DefaultCellStyle.SelectionBackColor = ColorTranslator.FromHtml("#14574C"); grid.DefaultCellStyle.SelectionForeColor = Color.White;
         // Raises the row height to at least 30 and keeps any taller template.
-        g.RowTemplate.Height = Math.Max(g.RowTemplate.Height, 30);
+        grid.RowTemplate.Height = Math.Max(grid.RowTemplate.Height, 30);
     }
     private static void PaintCheck(object? sender, DataGridViewCellPaintingEventArgs e)
     {
         // Only body cells of checkbox columns are drawn here; header cells (index -1) and other
         // columns keep default painting.
-        if (e.Graphics is null || sender is not DataGridView g || e.RowIndex < 0 || e.ColumnIndex < 0 || g.Columns[e.ColumnIndex] is not DataGridViewCheckBoxColumn) return;
+        if (e.Graphics is null || sender is not DataGridView grid || e.RowIndex < 0 || e.ColumnIndex < 0 || grid.Columns[e.ColumnIndex] is not DataGridViewCheckBoxColumn) return;
         e.PaintBackground(e.ClipBounds, true);
         // Scales the box with DPI and never goes below 12: 14 px at 96 DPI, and 14*144/96 = 21 px
         // at 144 DPI.
