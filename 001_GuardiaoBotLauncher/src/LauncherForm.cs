@@ -222,7 +222,7 @@ internal sealed class WelcomeTitle : Control
             // the fit test.
             int splitWidth = TextRenderer.MeasureText(e.Graphics, intro, font, Size.Empty, flags).Width;
             TextRenderer.DrawText(e.Graphics, intro, font, new Point(0, 4), ColorTranslator.FromHtml("#F4EAD0"), flags);
-            TextRenderer.DrawText(e.Graphics, brand, font, new Point(splitWidth + 9, 4), ColorTranslator.FromHtml("#F2D68E"), flags);
+            TextRenderer.DrawText(e.Graphics, brand, font, new Point(splitWidth + 9, 4), ThemeColors.GoldLight, flags);
         }
     }
 

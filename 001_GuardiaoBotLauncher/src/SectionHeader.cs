@@ -73,7 +73,7 @@ sealed class SectionHeader : Control
         if (!string.IsNullOrWhiteSpace(Subtitle))
             using (var f = new Font("Segoe UI", 10.5f))
                 TextRenderer.DrawText(g, Subtitle, f, new Rectangle(79, 50, Width - 90, 24),
-                    ColorTranslator.FromHtml("#CBD6E1"), TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
+                    Theme.Secondary, TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
 
         // The rose needs room beside the title, so it is skipped on narrow headers.
         if (Width > 520)

@@ -30,7 +30,7 @@ internal sealed class UpdateBar : Control
                 bar, GoldLow, GoldHigh, System.Drawing.Drawing2D.LinearGradientMode.Vertical);
             graphics.FillRectangle(brush, bar);
         }
-        using (var border = new Pen(Color.FromArgb(220, 224, 184, 90))) graphics.DrawRectangle(border, outer);
+        using (var border = new Pen(Color.FromArgb(220, ThemeColors.Gold))) graphics.DrawRectangle(border, outer);
         // The text is dark once the fill reaches half, where it lies under the centered label, and
         // light over the empty track otherwise.
         TextRenderer.DrawText(graphics, _value + "%", Font, outer, _value >= 50 ? Ink : Cream,
