@@ -71,7 +71,7 @@ static class UiGlyph
                         double center = tooth * Math.PI / 4;
                         foreach (var step in new[] { (i: 0, offset: -0.20, r: 7.4), (i: 1, offset: -0.12, r: 10.4), (i: 2, offset: 0.12, r: 10.4), (i: 3, offset: 0.20, r: 7.4) })
                         {
-                            double angle = center + step.offset + (step.i < 2 ? 0 : 0);
+                            double angle = center + step.offset;
                             points[tooth * 4 + step.i] = new PointF(12 + (float)Math.Cos(angle) * (float)step.r, 12 + (float)Math.Sin(angle) * (float)step.r);
                         }
                     }

@@ -7,10 +7,8 @@
  * the stage folder is created removes that folder and rethrows.
  */
 using System.Net;
-using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 
 internal sealed class UpdateDownload : IDisposable

@@ -65,7 +65,7 @@ internal static class UpdateRunner
     public static int Run(
         string[] args,
         string publicKey,
-        Func<string, string, string> blocked,
+        Func<string, string?, string?> blocked,
         Action<string> report,
         Action<string, int>? progress = null)
     {
