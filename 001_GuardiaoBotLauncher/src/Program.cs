@@ -6,10 +6,8 @@
  * hero and BrandMark. Each control keeps little state, calls Invalidate on change and redraws
  * everything in OnPaint. PremiumChrome must be applied to a form before its handle exists.
  */
-using System.Diagnostics.CodeAnalysis;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
-using Microsoft.Win32;
 
 /// <summary>
 /// These fields copy ThemeColors values when the type initialises, so they mirror the palette under
